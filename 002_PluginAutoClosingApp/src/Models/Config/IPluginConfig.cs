@@ -1,0 +1,12 @@
+namespace Plugin.AutoClosing.App.Models.Config
+{
+    public interface IPluginConfig
+    {
+        /// <summary>
+        /// Nullable, so null is a third state besides true and false.
+        /// </summary>
+        bool? IsEnabled { get; set; }
+        ClosedTypes ClosedTypes { get; set; }
+        Version Versions { get; set; }
+    }
+}
