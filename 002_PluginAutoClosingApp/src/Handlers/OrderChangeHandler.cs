@@ -213,7 +213,7 @@ namespace Plugin.AutoClosing.App.Handlers
 
                     // Conditions are checked before the kitchen order lookup so that orders which
                     // cannot close cost no extra query.
-                    if (baseOrder.Status == OrderStatus.CLOSED)
+                    if (baseOrder.Status == OrderStatus.Closed)
                     {
                         return;
                     }
@@ -262,7 +262,7 @@ namespace Plugin.AutoClosing.App.Handlers
                         baseOrder.OrderType?.OrderServiceType.ToString(),
                         baseOrder.OriginName);
 
-                    if (baseOrder.Status != OrderStatus.CLOSED && baseOrder.IsPaid() && !baseOrder.CheckAutoClosing() && baseOrder.IsActive() && !baseOrder.IsClosed())
+                    if (baseOrder.Status != OrderStatus.Closed && baseOrder.IsPaid() && !baseOrder.CheckAutoClosing() && baseOrder.IsActive() && !baseOrder.IsClosed())
                     {
                         OrderHandle(baseOrder, new List<IKitchenOrder> { kitchenOrder });
                     }
@@ -293,7 +293,7 @@ namespace Plugin.AutoClosing.App.Handlers
             try
             {
                 var order = args.Entity;
-                if (order.Status != OrderStatus.CLOSED && order.IsPaid() && order.CheckAutoClosing() && order.IsActive() && !order.IsClosed())
+                if (order.Status != OrderStatus.Closed && order.IsPaid() && order.CheckAutoClosing() && order.IsActive() && !order.IsClosed())
                 {
                     OrderHandle(order);
                 }
@@ -344,7 +344,7 @@ namespace Plugin.AutoClosing.App.Handlers
                     baseOrder?.OrderType?.OrderServiceType.ToString(),
                     baseOrder?.OriginName);
 
-                if (baseOrder != null && baseOrder.Status != OrderStatus.CLOSED && baseOrder.IsPaid() && !baseOrder.CheckAutoClosing() && baseOrder.IsActive() && !baseOrder.IsClosed())
+                if (baseOrder != null && baseOrder.Status != OrderStatus.Closed && baseOrder.IsPaid() && !baseOrder.CheckAutoClosing() && baseOrder.IsActive() && !baseOrder.IsClosed())
                 {
                     OrderHandle(baseOrder, new List<IKitchenOrder> { kitchenOrder });
                 }
@@ -464,11 +464,11 @@ namespace Plugin.AutoClosing.App.Handlers
                 var config = PluginContext.PluginConfig;
                 // Only pickup and courier orders are handled, and other service types are ignored.
                 // A missing OrderType throws here and is logged by the catch.
-                if (deliveryOrder.OrderType.OrderServiceType == OrderServiceTypes.SELF_SERVICE)
+                if (deliveryOrder.OrderType.OrderServiceType == OrderServiceTypes.DeliveryByClient)
                 {
                     SelfDeliveryOrderHandle(config, deliveryOrder);
                 }
-                else if (deliveryOrder.OrderType.OrderServiceType == OrderServiceTypes.COURIER_DELIVERY)
+                else if (deliveryOrder.OrderType.OrderServiceType == OrderServiceTypes.DeliveryByCourier)
                 {
                     CourierDeliveryOrderHandle(config, deliveryOrder);
                 }
@@ -543,7 +543,7 @@ namespace Plugin.AutoClosing.App.Handlers
 
                 // In V1 mode only ON_WAY and DELIVERED can close a courier order. Every other
                 // delivery status leaves the order as it is.
-                if (deliveryOrder.DeliveryStatus == DeliveryStatus.ON_WAY)
+                if (deliveryOrder.DeliveryStatus == DeliveryStatus.OnWay)
                 {
                     if (!pluginV1.DeliveryStatusCloseRule.IsClosingOnWayStatus)
                     {
@@ -553,7 +553,7 @@ namespace Plugin.AutoClosing.App.Handlers
                     PluginContext.Logger.InfoFormat("Заказ {0} помечен на автозакрытие так как заказ в пути.", deliveryOrder.Number);
                     deliveryOrder.MarkAsAutoClosing();
                 }
-                else if (deliveryOrder.DeliveryStatus == DeliveryStatus.DELIVERED)
+                else if (deliveryOrder.DeliveryStatus == DeliveryStatus.Delivered)
                 {
                     if (!pluginV1.DeliveryStatusCloseRule.IsClosingDeliveredStatus)
                     {
@@ -615,9 +615,9 @@ namespace Plugin.AutoClosing.App.Handlers
                     }
 
                     var isClose = false;
-                    // New applies only while the delivery status is exactly WAITING, not at any
+                    // New applies only while the delivery status is exactly WaitingForSending, not at any
                     // later stage.
-                    if (closeState == DeliveryPickUpEnum.New && deliveryOrder.DeliveryStatus == DeliveryStatus.WAITING)
+                    if (closeState == DeliveryPickUpEnum.New && deliveryOrder.DeliveryStatus == DeliveryStatus.WaitingForSending)
                     {
                         isClose = true;
                     }

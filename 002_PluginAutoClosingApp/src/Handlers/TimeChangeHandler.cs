@@ -70,7 +70,7 @@ namespace Plugin.AutoClosing.App.Handlers
                 if (dateTime.Hour == hours && dateTime.Minute == minutes)
                 {
                     PluginContext.Operations.GetDeliveryOrders(false)
-                        .Where(item => item.OrderType.OrderServiceType == OrderServiceTypes.DeliveryPickUp)
+                        .Where(item => item.OrderType.OrderServiceType == OrderServiceTypes.DeliveryByClient)
                         .Where(item => item.Status != OrderStatus.Closed)
                         .Where(item => item.IsPaid())
                         .Where(item => !item.CheckAutoClosing())

@@ -257,11 +257,11 @@ namespace Plugin.AutoClosing.App.Workers
 
                 // Self-service orders can close without a courier; courier deliveries need one
                 // sent first.
-                if (deliveryOrder.OrderType.OrderServiceType == Resto.Front.Api.Data.Organization.OrderServiceTypes.SelfService)
+                if (deliveryOrder.OrderType.OrderServiceType == Resto.Front.Api.Data.Organization.OrderServiceTypes.DeliveryByClient)
                 { 
                     CloseSelfDeliveryOrder(deliveryOrder);
                 }
-                else if (deliveryOrder.OrderType.OrderServiceType == Resto.Front.Api.Data.Organization.OrderServiceTypes.Delivery)
+                else if (deliveryOrder.OrderType.OrderServiceType == Resto.Front.Api.Data.Organization.OrderServiceTypes.DeliveryByCourier)
                 {
                     // The comparison relies on the enum order: any status before WaitingForSending
                     // means no courier has been sent yet.

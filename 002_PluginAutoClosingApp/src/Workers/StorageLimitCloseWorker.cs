@@ -77,7 +77,7 @@ namespace Plugin.AutoClosing.App.Workers
 								// Удаляем заказы в статусе "Новый" и внесенной оплаты более чем на 0 руб. без пробитого блюда
 								return true;
 
-							if (oc.KitchenOrder != null && OrderChangeHandler.GetStatusForKitchenOrder(oc.KitchenOrder.ProcessingStatus) == DeliveryStatus.Unprinted)
+							if (oc.KitchenOrder != null && OrderChangeHandler.GetStatusForKitchenOrder(oc.KitchenOrder.ProcessingStatus) == (int)DeliveryStatus.Unprinted)
 								// Удаляем заказы в статусе на кухне - "Очередь"
 								return true;
 						}

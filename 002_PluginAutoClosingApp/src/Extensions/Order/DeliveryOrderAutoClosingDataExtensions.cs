@@ -51,7 +51,7 @@ namespace Plugin.AutoClosing.App.Extensions.Order
         /// </summary>
         /// <param name="orderId"></param>
         /// <returns></returns>
-        public static bool CheckAutoClosing(Guid orderId)
+        public static bool CheckAutoClosing(this Guid orderId)
         {
             var cacheData = IgnoreStorage.GetData(orderId);
             // An order with no record is not auto-closing.
@@ -86,7 +86,7 @@ namespace Plugin.AutoClosing.App.Extensions.Order
         /// </summary>
         /// <param name="orderId">заказ</param>
         /// <returns>true - заказ подходит под закрытие</returns>
-        public static bool IsActive(Guid orderId)
+        public static bool IsActive(this Guid orderId)
         {
             var cacheData = IgnoreStorage.GetData(orderId);
             return cacheData == null || !cacheData.Ignore;
@@ -125,7 +125,7 @@ namespace Plugin.AutoClosing.App.Extensions.Order
         /// </summary>
         /// <param name="orderId"></param>
         /// <returns></returns>
-        public static bool IsClosed(Guid orderId)
+        public static bool IsClosed(this Guid orderId)
         {
             var cacheData = IgnoreStorage.GetData(orderId);
             return cacheData != null && cacheData.Closed;
