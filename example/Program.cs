@@ -97,7 +97,10 @@ namespace Example
                 case "pay": front.Prepay(Number(), Sum(2)); break;
                 case "status": front.SetStatus(Number(), Enum<OrderStatus>(2)); break;
                 case "delivery-status": front.SetDeliveryStatus(Number(), Enum<DeliveryStatus>(2)); break;
-                case "kitchen": front.SetKitchenStatus(Number(), Enum<KitchenOrderProcessingStatus>(2)); break;
+                case "kitchen":
+                    var kitchenOrder = front.SetKitchenStatus(Number(), Enum<KitchenOrderProcessingStatus>(2));
+                    Console.WriteLine($"kitchen order {kitchenOrder.Id} of order {Number()}: {kitchenOrder.ProcessingStatus}");
+                    break;
                 case "opened": front.SetOpenTime(Number(), DateTime.Now.AddMinutes(-double.Parse(Arg(2), CultureInfo.InvariantCulture))); break;
                 case "post": front.Post(Arg(1), Rest(2)); break;
                 case "press":

@@ -54,7 +54,7 @@ namespace Plugin.AutoClosing.Tests
 
         public void Dispose() => plugin?.Dispose();
 
-        private sealed class ConfigModule : PluginContextModule
+        public sealed class ConfigModule : PluginContextModule
         {
             private readonly IPluginConfig config;
 

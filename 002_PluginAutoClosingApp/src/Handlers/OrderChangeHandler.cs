@@ -293,7 +293,7 @@ namespace Plugin.AutoClosing.App.Handlers
             try
             {
                 var order = args.Entity;
-                if (order.Status != OrderStatus.Closed && order.IsPaid() && order.CheckAutoClosing() && order.IsActive() && !order.IsClosed())
+                if (order.Status != OrderStatus.Closed && order.IsPaid() && !order.CheckAutoClosing() && order.IsActive() && !order.IsClosed())
                 {
                     OrderHandle(order);
                 }
@@ -319,7 +319,7 @@ namespace Plugin.AutoClosing.App.Handlers
                     return;
                 }
 
-                if (!kitchenOrder.BaseOrderId.CheckAutoClosing())
+                if (kitchenOrder.BaseOrderId.CheckAutoClosing())
                 {
                     return;
                 }
