@@ -81,6 +81,30 @@ namespace Plugin.AutoClosing.Tests
         };
 
         /// <summary>
+        /// A V1 config whose rules are inactive unless the setup sets them.
+        /// </summary>
+        public static PluginConfig V1(Action<V1> setup)
+        {
+            var v1 = new V1
+            {
+                VersionType = "V1",
+                DeliverySessionCloseRule = new DeliverySessionCloseRuleConfig(),
+                DeliveryStatusCloseRule = new DeliveryStatusCloseRuleConfig(),
+                DeliveryTimeCloseRule = new DeliveryTimeCloseRuleConfig(),
+                SelfDeliverySessionCloseRule = new SelfDeliverySessionCloseRuleConfig(),
+                SelfDeliveryStatusCloseRule = new SelfDeliveryStatusCloseRuleConfig(),
+                SelfDeliveryTimeCloseRule = new SelfDeliveryTimeCloseRuleConfig()
+            };
+            setup(v1);
+            return new PluginConfig
+            {
+                IsEnabled = true,
+                ClosedTypes = new ClosedTypes { ClosedType = new ClosedType { IsUsedVersion = "V1" } },
+                Versions = new App.Models.Config.Version { v1 }
+            };
+        }
+
+        /// <summary>
         /// A source whose rules not given are inactive.
         /// </summary>
         public static OrderSource Source(string name, CloseCommonOrders common = null, CloseCommonOrders courier = null,

@@ -560,7 +560,7 @@ namespace Plugin.AutoClosing.App.Handlers
                         return;
                     }
 
-                    PluginContext.Logger.InfoFormat("Заказ {0} помечен  на автозакрытие так как заказ в готовке.", deliveryOrder.Number);
+                    PluginContext.Logger.InfoFormat("Заказ {0} помечен на автозакрытие так как заказ доставлен.", deliveryOrder.Number);
                     deliveryOrder.MarkAsAutoClosing();
                 }
             }

@@ -44,13 +44,13 @@ namespace Plugin.AutoClosing.App.Handlers
                 // fires about six times between 23:30:00 and 23:30:59.
                 if (dateTime.Hour == hours && dateTime.Minute == minutes)
                 {
-                    // Courier orders are taken only if they are already marked auto-closing.
-                    // Pickup orders below are taken only if they are not yet marked.
+                    // Courier orders, like pickup orders below, are taken only if they are not yet
+                    // marked.
                     PluginContext.Operations.GetDeliveryOrders(false)
                         .Where(item => item.OrderType.OrderServiceType == OrderServiceTypes.DeliveryByCourier)
                         .Where(item => item.Status != OrderStatus.Closed)
                         .Where(item => item.IsPaid())
-                        .Where(item => item.CheckAutoClosing())
+                        .Where(item => !item.CheckAutoClosing())
                         .Where(item => item.IsActive())
                         .Where(item => !item.IsClosed())
                         .ToList()
