@@ -48,6 +48,7 @@ namespace Plugin.AutoClosing.Tests
                 v.SelfDeliverySessionCloseRule = new SelfDeliverySessionCloseRuleConfig { IsActive = true, IsClosingCookedStatus = true };
             }));
             stand.Start();
+            stand.Front.AddUser("Cashier", Consts.DefaultUserPin);
             var courier = stand.Front.AddDeliveryOrder(411, OrderServiceTypes.DeliveryByCourier, 100, null);
             var unpaid = stand.Front.AddDeliveryOrder(412, OrderServiceTypes.DeliveryByCourier, 100, null);
             var pickup = stand.Front.AddDeliveryOrder(413, OrderServiceTypes.DeliveryByClient, 100, null);

@@ -22,8 +22,8 @@ namespace Plugin.AutoClosing.App.DependencyInjection.Modules
             // These bindings are not singletons, so each resolve reads the static PluginContext
             // again.
             this.Bind<ILog>().ToMethod(context => Resto.Front.Api.PluginContext.Log);
-            // Each resolve of ICredentials authenticates again with a fixed PIN.
-            Bind<ICredentials>().ToMethod(context => Resto.Front.Api.PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+            // Each resolve of ICredentials authenticates again with the plugin user's PIN.
+            Bind<ICredentials>().ToMethod(context => Resto.Front.Api.PluginContext.Operations.AuthenticateByPin(Plugin.Extension.Consts.DefaultUserPin));
             Bind<IServiceProvider>().ToMethod(context => Resto.Front.Api.PluginContext.Services);
             Bind<IOperationService>().ToMethod(context => Resto.Front.Api.PluginContext.Operations);
             Bind<INotificationService>().ToMethod(context => Resto.Front.Api.PluginContext.Notifications);
