@@ -26,7 +26,7 @@ namespace Plugin.AutoClosing.App.Workers
 		/// Passes false so the timer does not start yet; the constructor starts it only when
 		/// constraints exist.
 		/// </summary>
-		public StorageLimitCloseWorker() : base("DeliveryCloseWorker", TimeSpan.FromMinutes(1), false)
+		public StorageLimitCloseWorker() : base(nameof(StorageLimitCloseWorker), TimeSpan.FromMinutes(1), false)
 		{
 			var pluginConfig = PluginContext.PluginConfig;
 			if (pluginConfig.ClosedTypes.ClosedType.UseOrderStatus())
