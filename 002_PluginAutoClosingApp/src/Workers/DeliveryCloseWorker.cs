@@ -284,8 +284,8 @@ namespace Plugin.AutoClosing.App.Workers
                 }
                 CloseCommonOrder(order);
             }
-            // Also reached when a delivery order's service type is neither SelfService nor
-            // Delivery, so no close call is made but the caller still treats it as closed.
+            // Also reached when a delivery order's service type is neither DeliveryByClient nor
+            // DeliveryByCourier, so no close call is made but the caller still treats it as closed.
             return true;
 
         }
