@@ -68,8 +68,8 @@ namespace Plugin.AutoClosing.Tests
             Assert.NotNull(onWay.CloseTime);
             Assert.Equal((OrderStatus.New, false), (notSent.Status, notSent.IsClosed()));
             Assert.True(common.IsClosed() && pickup.IsClosed() && onWay.IsClosed() && closed.IsClosed());
-            Assert.Equal(1, Count(stand.Output, "Order 501:" + common.Id + " try to close"));
-            Assert.Equal(2, Count(stand.Output, "Order 504:" + notSent.Id + " try to close"));
+            Assert.Equal(1, stand.Count("Order 501:" + common.Id + " try to close"));
+            Assert.Equal(2, stand.Count("Order 504:" + notSent.Id + " try to close"));
         }
 
         [Fact]
@@ -87,7 +87,7 @@ namespace Plugin.AutoClosing.Tests
             Assert.Equal(OrderStatus.New, first.Status);
             Assert.Equal(2, IgnoreStorage.GetData(first.Id).AttemptsCount);
             Assert.False(Consts.CafeSessionOpen);
-            Assert.Equal(1, Count(stand.Output, Popup));
+            Assert.Equal(1, stand.Count(Popup));
 
             stand.Front.OpenCafeSession();
             worker.Elapsed();
@@ -96,7 +96,7 @@ namespace Plugin.AutoClosing.Tests
             stand.Front.CloseCafeSession();
             Marked(stand.Front.AddOrder(513, 100, null, null));
             worker.Elapsed();
-            Assert.Equal(2, Count(stand.Output, Popup));
+            Assert.Equal(2, stand.Count(Popup));
         }
 
         [Fact]
@@ -184,7 +184,7 @@ namespace Plugin.AutoClosing.Tests
             signIn.Pin = "0000";
             worker.Elapsed();
             worker.Elapsed();
-            Assert.Equal(1, Count(stand.Output, Popup));
+            Assert.Equal(1, stand.Count(Popup));
             Assert.Equal(2, IgnoreStorage.GetData(broken.Id).AttemptsCount);
 
             signIn.Pin = Consts.DefaultUserPin;
@@ -193,9 +193,7 @@ namespace Plugin.AutoClosing.Tests
             signIn.Pin = "0000";
             Marked(front.AddOrder(563, 100, null, null));
             worker.Elapsed();
-            Assert.Equal(2, Count(stand.Output, Popup));
+            Assert.Equal(2, stand.Count(Popup));
         }
-
-        private static int Count(string text, string part) => text.Split(part).Length - 1;
     }
 }

@@ -50,6 +50,11 @@ namespace Plugin.AutoClosing.Tests
             get { lock (writer) return output.ToString(); }
         }
 
+        /// <summary>
+        /// How many times the front and the log printed this text.
+        /// </summary>
+        public int Count(string text) => Output.Split(text).Length - 1;
+
         public AutoClosingPlugin Start() => plugin = new AutoClosingPlugin();
 
         public void Dispose() => plugin?.Dispose();

@@ -168,10 +168,8 @@ namespace Plugin.AutoClosing.Tests
 
             stand.Front.Post(Balancer, "");
             stand.Front.Post(Balancer, "{not json");
-            Assert.Equal(2, CountOf(stand.Output, "BalancerNotificationError"));
+            Assert.Equal(2, stand.Count("BalancerNotificationError"));
         }
-
-        private static int CountOf(string text, string part) => text.Split(part).Length - 1;
 
         private static bool Eventually(Func<bool> condition)
         {
