@@ -541,7 +541,7 @@ namespace Plugin.AutoClosing.App.Handlers
                     return;
                 }
 
-                // In V1 mode only ON_WAY and DELIVERED can close a courier order. Every other
+                // In V1 mode only OnWay and Delivered can close a courier order. Every other
                 // delivery status leaves the order as it is.
                 if (deliveryOrder.DeliveryStatus == DeliveryStatus.OnWay)
                 {
