@@ -117,6 +117,21 @@ namespace Plugin.AutoClosing.Tests
         }
 
         [Fact]
+        public void ThePlugInSignsInWithThePinOfItsConfig()
+        {
+            var config = V2(Source(""));
+            config.UserPin = "5555";
+            using var stand = new Stand(config);
+            stand.Front.AddUser("Cashier", "5555");
+            stand.Front.OpenCafeSession();
+            var order = Marked(stand.Front.AddOrder(571, 100, null, null));
+
+            new DeliveryCloseWorker(isRun: false).Elapsed();
+
+            Assert.Equal(OrderStatus.Closed, order.Status);
+        }
+
+        [Fact]
         public void ReCloseButtonClearsTheIgnoreMarksSoTheNextRunClosesTheOrders()
         {
             using var stand = new Stand(Notifying());

@@ -22,8 +22,9 @@ namespace Plugin.AutoClosing.App.DependencyInjection.Modules
             // These bindings are not singletons, so each resolve reads the static PluginContext
             // again.
             this.Bind<ILog>().ToMethod(context => Resto.Front.Api.PluginContext.Log);
-            // Each resolve of ICredentials authenticates again with the plugin user's PIN.
-            Bind<ICredentials>().ToMethod(context => Resto.Front.Api.PluginContext.Operations.AuthenticateByPin(Plugin.Extension.Consts.DefaultUserPin));
+            // Each resolve of ICredentials authenticates again with the plugin user's PIN, the
+            // config's UserPin when it is set.
+            Bind<ICredentials>().ToMethod(context => Resto.Front.Api.PluginContext.Operations.AuthenticateByPin(PluginContext.PluginConfig.UserPin ?? Plugin.Extension.Consts.DefaultUserPin));
             Bind<IServiceProvider>().ToMethod(context => Resto.Front.Api.PluginContext.Services);
             Bind<IOperationService>().ToMethod(context => Resto.Front.Api.PluginContext.Operations);
             Bind<INotificationService>().ToMethod(context => Resto.Front.Api.PluginContext.Notifications);

@@ -8,5 +8,9 @@ namespace Plugin.AutoClosing.App.Models.Config
         bool? IsEnabled { get; set; }
         ClosedTypes ClosedTypes { get; set; }
         Version Versions { get; set; }
+        /// <summary>
+        /// The PIN of the front user that closes the orders; null means Consts.DefaultUserPin.
+        /// </summary>
+        string UserPin { get; set; }
     }
 }

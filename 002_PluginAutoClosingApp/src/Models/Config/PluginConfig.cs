@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
@@ -142,6 +143,12 @@ namespace Plugin.AutoClosing.App.Models.Config
         public ClosedTypes ClosedTypes { get; set; }
 
         public Version Versions { get; set; }
+
+        /// <summary>
+        /// Left out of the config written to the log.
+        /// </summary>
+        [JsonIgnore]
+        public string UserPin { get; set; }
     }
 
 }
