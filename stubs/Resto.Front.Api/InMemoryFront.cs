@@ -233,15 +233,16 @@ namespace Resto.Front.Api
             => ChangeOrder(number, o => ((o as FrontDeliveryOrder) ?? throw new ArgumentException($"Order {number} is not a delivery")).DeliveryStatus = status);
 
         /// <summary>
-        /// Creates the order's kitchen order, with one item a dish, or updates its status.
+        /// Creates the order's kitchen order, with one item a dish, or updates the status of its first
+        /// one; with newKitchenOrder, it always creates one more.
         /// </summary>
-        public FrontKitchenOrder SetKitchenStatus(int number, KitchenOrderProcessingStatus status)
+        public FrontKitchenOrder SetKitchenStatus(int number, KitchenOrderProcessingStatus status, bool newKitchenOrder = false)
         {
             var order = FindOrder(number);
             FrontKitchenOrder kitchenOrder;
             lock (gate)
             {
-                kitchenOrder = kitchenOrders.FirstOrDefault(k => k.BaseOrderId == order.Id);
+                kitchenOrder = newKitchenOrder ? null : kitchenOrders.FirstOrDefault(k => k.BaseOrderId == order.Id);
                 if (kitchenOrder == null)
                 {
                     kitchenOrder = new FrontKitchenOrder { Number = kitchenOrders.Count + 1, ExternalNumber = order.Number.ToString(), BaseOrderId = order.Id };

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Plugin.AutoClosing.App.Extensions.Order;
 using Plugin.AutoClosing.App.Models;
 using Plugin.AutoClosing.App.Models.Config;
@@ -114,6 +117,39 @@ namespace Plugin.AutoClosing.Tests
             Assert.False(order.IsActive());
             Assert.Equal(20, IgnoreStorage.GetData(order.Id).AttemptsCount);
             Assert.Equal(OrderStatus.New, order.Status);
+        }
+
+        private sealed class TimedWorker : BaseWorker
+        {
+            private readonly Stopwatch clock = Stopwatch.StartNew();
+            public readonly List<long> Runs = new List<long>();
+
+            public TimedWorker() : base(nameof(TimedWorker), TimeSpan.FromMilliseconds(300), true) { }
+
+            public override void Elapsed()
+            {
+                lock (Runs)
+                    Runs.Add(clock.ElapsedMilliseconds);
+            }
+        }
+
+        [Fact]
+        public void AWorkerStoppedAndStartedAgainRunsOneLoop()
+        {
+            using var stand = new Stand(V2(Source("")));
+            using var worker = new TimedWorker();
+            SpinWait.SpinUntil(() => { lock (worker.Runs) return worker.Runs.Count > 0; }, 5000);
+            worker.Stop();
+            lock (worker.Runs)
+                worker.Runs.Clear();
+            worker.Start();
+
+            // The stopped loop, had it gone on, would run between the new loop's runs.
+            Thread.Sleep(1000);
+            worker.Dispose();
+
+            lock (worker.Runs)
+                Assert.All(worker.Runs.Zip(worker.Runs.Skip(1), (first, next) => next - first), gap => Assert.InRange(gap, 250, long.MaxValue));
         }
 
         [Fact]

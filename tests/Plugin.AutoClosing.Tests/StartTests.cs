@@ -35,8 +35,13 @@ namespace Plugin.AutoClosing.Tests
                 Assert.Empty(stand.Front.Buttons);
             }
 
-            using (var stand = new Stand(Configs.V2(Configs.Source("Hall"), Configs.Source("Hall "))))
+            var noClosedTypes = Configs.V2();
+            noClosedTypes.ClosedTypes = null;
+            var noVersions = Configs.V2();
+            noVersions.Versions = null;
+            foreach (var invalid in new[] { Configs.V2(Configs.Source("Hall"), Configs.Source("Hall ")), noClosedTypes, noVersions })
             {
+                using var stand = new Stand(invalid);
                 stand.Start();
                 Assert.Contains("При чтении конфига обнаружены ошибки", stand.Output);
                 Assert.Empty(stand.Front.Buttons);

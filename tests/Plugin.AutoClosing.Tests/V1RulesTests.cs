@@ -95,6 +95,10 @@ namespace Plugin.AutoClosing.Tests
             handler.TimeChange(v1, DateTime.Today.Add(time).AddSeconds(30));
             Assert.True(courier.CheckAutoClosing());
             Assert.True(pickup.CheckAutoClosing());
+
+            // A tick without a V1 entry has no rule to run.
+            config.Versions.Remove(v1);
+            handler.Elapsed();
         }
 
         [Fact]

@@ -21,7 +21,10 @@ namespace Plugin.AutoClosing.Tests
         public void PaidCommonOrderIsMarkedWhenItReachesItsSourceState()
         {
             using var stand = new Stand(V2(Source("Hall", Rule("Bill"))));
+            var unpaidAtStart = stand.Front.AddOrder(300, 100, "Hall", null);
+            stand.Front.SetStatus(300, OrderStatus.Bill);
             stand.Start();
+            Assert.False(unpaidAtStart.CheckAutoClosing());
             var order = stand.Front.AddOrder(301, 100, "Hall", null);
             stand.Front.SetStatus(301, OrderStatus.Bill);
             Assert.False(order.CheckAutoClosing());
@@ -78,6 +81,14 @@ namespace Plugin.AutoClosing.Tests
             Assert.False(byPost.CheckAutoClosing());
             stand.Front.SetKitchenStatus(322, KitchenOrderProcessingStatus.Waiting);
             Assert.True(byPost.CheckAutoClosing());
+
+            var twoKitchenOrders = stand.Front.AddOrder(323, 100, null, null);
+            stand.Front.Prepay(323, 100);
+            stand.Front.SetKitchenStatus(323, KitchenOrderProcessingStatus.Waiting);
+            stand.Front.SetKitchenStatus(323, KitchenOrderProcessingStatus.CookingCompleted, newKitchenOrder: true);
+            Assert.False(twoKitchenOrders.CheckAutoClosing());
+            stand.Front.SetKitchenStatus(323, KitchenOrderProcessingStatus.ReceiptPrepared);
+            Assert.True(twoKitchenOrders.CheckAutoClosing());
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
+using System.Threading;
 using Plugin.AutoClosing.App.Extensions;
 using Plugin.AutoClosing.App.Extensions.Order;
 using Plugin.AutoClosing.App.Models;
@@ -24,15 +25,15 @@ namespace Plugin.AutoClosing.App.Handlers
         /// mode picked in the constructor.
         /// </summary>
         private readonly IDisposable subscriptions;
-        private bool updateInProgress;
+        private int updateInProgress;
 
         public OrderChangeHandler()
         {
-            // Orders that exist at startup are handled once, so those that already qualify get
-            // marked without waiting for a change event.
+            // Orders that exist at startup are handled once, with the checks of a change event, so
+            // those that already qualify get marked without waiting for one.
             foreach (var order in PluginContext.Operations.GetOrders(true, false))
             {
-                OrderHandle(order);
+                OrderHandle(new EntityChangedEventArgs<IOrder>(order, EntityEventType.UPDATE));
             }
 
             var config = PluginContext.PluginConfig;
@@ -87,17 +88,16 @@ namespace Plugin.AutoClosing.App.Handlers
 
         private void CheckKitchenOrder(long obj)
         {
+            // This flag is shared with CheckExternalStorage and keeps the two polls from
+            // overlapping. A skipped tick returns before the try, so it leaves the flag alone.
+            if (Interlocked.CompareExchange(ref updateInProgress, 1, 0) != 0)
+            {
+                return;
+            }
+
             try
             {
-                // This flag is shared with CheckExternalStorage and keeps the two polls from
-                // overlapping.
-                if (updateInProgress)
-                {
-                    return;
-                }
-
                 PluginContext.Logger.Info("Start CheckKitchenOrder");
-                updateInProgress = true;
 
                 // Works on a snapshot taken with ToList. Each kitchen order goes through the same
                 // handler as a notification, flagged as an UPDATE.
@@ -113,7 +113,7 @@ namespace Plugin.AutoClosing.App.Handlers
             finally
             {
                 // Cleared in finally so an exception in one pass cannot block all later ticks.
-                updateInProgress = false;
+                Interlocked.Exchange(ref updateInProgress, 0);
                 PluginContext.Logger.Info("Finish CheckKitchenOrder");
             }
         }
@@ -144,15 +144,13 @@ namespace Plugin.AutoClosing.App.Handlers
 
         private void CheckExternalStorage(long obj)
         {
+            if (Interlocked.CompareExchange(ref updateInProgress, 1, 0) != 0)
+            {
+                return;
+            }
+
             try
             {
-                if (updateInProgress)
-                {
-                    return;
-                }
-
-                updateInProgress = true;
-
                 // Drops records whose base order is known but already closed, inactive or marked
                 // as Guid.Empty.
                 var externalData = ExternalDataStorage.GetDataToRead()
@@ -264,7 +262,7 @@ namespace Plugin.AutoClosing.App.Handlers
 
                     if (baseOrder.Status != OrderStatus.Closed && baseOrder.IsPaid() && !baseOrder.CheckAutoClosing() && baseOrder.IsActive() && !baseOrder.IsClosed())
                     {
-                        OrderHandle(baseOrder, new List<IKitchenOrder> { kitchenOrder });
+                        OrderHandle(baseOrder);
                     }
                 });
 
@@ -281,7 +279,7 @@ namespace Plugin.AutoClosing.App.Handlers
             }
             finally
             {
-                updateInProgress = false;
+                Interlocked.Exchange(ref updateInProgress, 0);
             }
         }
 
@@ -346,7 +344,7 @@ namespace Plugin.AutoClosing.App.Handlers
 
                 if (baseOrder != null && baseOrder.Status != OrderStatus.Closed && baseOrder.IsPaid() && !baseOrder.CheckAutoClosing() && baseOrder.IsActive() && !baseOrder.IsClosed())
                 {
-                    OrderHandle(baseOrder, new List<IKitchenOrder> { kitchenOrder });
+                    OrderHandle(baseOrder);
                 }
             }
             catch (Exception e)

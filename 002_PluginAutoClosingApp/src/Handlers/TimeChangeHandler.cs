@@ -27,11 +27,12 @@ namespace Plugin.AutoClosing.App.Handlers
         public override void Elapsed()
         {
             var timeChangeHandlerV1 = PluginContext.PluginConfig.Versions.FirstOrDefault(x => x.VersionType == "V1") as V1;
-            this.TimeChange(timeChangeHandlerV1, DateTime.Now);
+            if (timeChangeHandlerV1 != null)
+                this.TimeChange(timeChangeHandlerV1, DateTime.Now);
         }
 
         /// <summary>
-        /// pluginConfig must not be null. Elapsed passes null when no V1 entry exists.
+        /// pluginConfig must not be null. Elapsed calls this only when a V1 entry exists.
         /// </summary>
         public void TimeChange(V1 pluginConfig, DateTime dateTime)
         {

@@ -44,13 +44,14 @@ namespace Plugin.AutoClosing.App.Storage
         public static void AddData(AutoClosingData item)
         {
             // Duplicates are allowed, and GetData returns the last one added for an id.
-            Data.Add(item);
+            lock (lock_obj)
+                Data.Add(item);
         }
 
         public static void Save()
         {
-            // Only Save takes this lock; AddData and RemoveOutdatedData change the list without
-            // it.
+            // AddData, RemoveOutdatedData and UnignoreData take the same lock, so the list does not
+            // change while it is written.
             lock (lock_obj)
             {
                 var storageStr = JsonConvert.SerializeObject(Data);
@@ -69,15 +70,19 @@ namespace Plugin.AutoClosing.App.Storage
         {
             // The second clause is implied by the first, so this keeps exactly the entries that
             // are not Closed.
-            Data = Data.Where(x => !x.Closed || (!x.Ignore && !x.Closed)).ToList();
+            lock (lock_obj)
+                Data = Data.Where(x => !x.Closed || (!x.Ignore && !x.Closed)).ToList();
         }
 
         internal static void UnignoreData()
         {
-            PluginContext.Logger.Info($"Set ignore = false for orders: {string.Join(", ", Data.Where(x => x.Ignore && !x.Closed).Select(x => x.OrderId))}");
-            // Every entry is cleared, including closed ones, though only the open ignored ones are
-            // logged.
-            Data.ForEach(a => a.Ignore = false);
+            lock (lock_obj)
+            {
+                PluginContext.Logger.Info($"Set ignore = false for orders: {string.Join(", ", Data.Where(x => x.Ignore && !x.Closed).Select(x => x.OrderId))}");
+                // Every entry is cleared, including closed ones, though only the open ignored ones
+                // are logged.
+                Data.ForEach(a => a.Ignore = false);
+            }
             Save();
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using Polly;
 using Polly.Retry;
@@ -17,6 +18,7 @@ namespace Plugin.AutoClosing.App.Workers
         private readonly TimeSpan _interval;
         private readonly string _name;
         private readonly AsyncRetryPolicy<bool> _retryPolicy;
+        private CancellationTokenSource _cancellation;
 
         public ILog Logger { get; private set; }
 
@@ -47,9 +49,10 @@ namespace Plugin.AutoClosing.App.Workers
                 if (!_disposed && _stoped)
                 {
                     _stoped = false;
+                    _cancellation = new CancellationTokenSource();
                     // Not awaited, so Start returns at once. The catch only sees failures thrown
                     // synchronously.
-                    _retryPolicy.ExecuteAsync(() => Execute());
+                    _retryPolicy.ExecuteAsync(_ => Execute(), _cancellation.Token);
                     Logger?.InfoFormat("Worker {0} started with interval: {1}", _name, _interval);
                 }
             }
@@ -60,14 +63,15 @@ namespace Plugin.AutoClosing.App.Workers
         }
 
         /// <summary>
-        /// Only sets a flag. A running Elapsed finishes and the pending wait still elapses. The
-        /// loop ends at the next check.
+        /// A running Elapsed finishes, and the pending wait is cancelled, so the loop ends there
+        /// and a later Start runs only its own loop.
         /// </summary>
         public void Stop()
         {
             if (!_disposed && !_stoped)
             {
                 _stoped = true;
+                _cancellation.Cancel();
                 Logger?.InfoFormat("Worker {0} stoped", _name);
             }
         }

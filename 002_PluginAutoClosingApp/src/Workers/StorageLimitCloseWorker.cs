@@ -36,7 +36,7 @@ namespace Plugin.AutoClosing.App.Workers
 				// For example, "Delivery, Pickup" with a limit of 30 gives two 30-minute
 				// constraints. Sources with a limit of 0 or less are skipped.
 				constraints =
-				this.pluginConfig
+				this.pluginConfig?
 					.OrderSources?.Where(x => x.CloseStorageLimitOrders?.IsActive == true && x.CloseStorageLimitOrders.StorageLimit > 0)
 					.SelectMany(os => os.CloseStorageLimitOrders.OrderTypes.Split(',').Select(x => x.Trim()).ToList()
 						.Select(ot => new StorageLimitConstraint(os.Name, ot, os.CloseStorageLimitOrders.StorageLimit))).ToList() ??

@@ -33,9 +33,9 @@ namespace Plugin.AutoClosing
             // CloseOrdersOnOpenSession become true. This runs before the config is logged, so the
             // log shows these values. It also runs before validation, so it applies even to a
             // config that is later rejected.
-            if (pluginConfig.ClosedTypes.ClosedType.UseOrderStatus())
+            if (pluginConfig?.ClosedTypes?.ClosedType?.UseOrderStatus() == true)
             {
-                if (pluginConfig.Versions.FirstOrDefault(x => x.VersionType == "V2") is V2 v2)
+                if (pluginConfig.Versions?.FirstOrDefault(x => x.VersionType == "V2") is V2 v2)
                 {
                     if (!v2.SendErrorNotification.HasValue)
                         v2.SendErrorNotification = true;
