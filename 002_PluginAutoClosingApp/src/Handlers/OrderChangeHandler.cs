@@ -367,7 +367,7 @@ namespace Plugin.AutoClosing.App.Handlers
                 }
 
                 // Delivery orders take their own path and do not get the kitchen orders passed in.
-                // Their handlers query the kitchen orders again.
+                // Their handlers, like the common one, query the kitchen orders themselves.
                 if (order is IDeliveryOrder deliveryOrder)
                 {
                     DeliveryOrderHandle(deliveryOrder);
