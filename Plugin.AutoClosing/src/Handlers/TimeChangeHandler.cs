@@ -26,9 +26,9 @@ namespace Plugin.AutoClosing.App.Handlers
 
         public override void Elapsed()
         {
-            var timeChangeHandlerV1 = PluginContext.PluginConfig.Versions.FirstOrDefault(x => x.VersionType == "V1") as V1;
-            if (timeChangeHandlerV1 != null)
-                this.TimeChange(timeChangeHandlerV1, DateTime.Now);
+            var pluginV1 = PluginContext.PluginConfig.Versions.FirstOrDefault(x => x.VersionType == "V1") as V1;
+            if (pluginV1 != null)
+                this.TimeChange(pluginV1, DateTime.Now);
         }
 
         /// <summary>

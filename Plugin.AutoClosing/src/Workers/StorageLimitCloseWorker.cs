@@ -38,7 +38,7 @@ namespace Plugin.AutoClosing.App.Workers
 				constraints =
 				this.pluginConfig?
 					.OrderSources?.Where(x => x.CloseStorageLimitOrders?.IsActive == true && x.CloseStorageLimitOrders.StorageLimit > 0)
-					.SelectMany(os => os.CloseStorageLimitOrders.OrderTypes.Split(',').Select(x => x.Trim()).ToList()
+					.SelectMany(os => os.CloseStorageLimitOrders.OrderTypes.Split(',').Select(x => x.Trim())
 						.Select(ot => new StorageLimitConstraint(os.Name, ot, os.CloseStorageLimitOrders.StorageLimit))).ToList() ??
 				new List<StorageLimitConstraint>();
 				if (constraints.Any())
@@ -52,7 +52,7 @@ namespace Plugin.AutoClosing.App.Workers
 			{
 				// Reads kitchen orders once per run so each order's lookup does not call the API
 				// again.
-				var kitchenOrders = (PluginContext.Operations.GetKitchenOrders().ToList() ?? new List<IKitchenOrder>());
+				var kitchenOrders = PluginContext.Operations.GetKitchenOrders().ToList();
 				var now = DateTime.Now;
 				PluginContext.Operations
 					.GetOrders()
