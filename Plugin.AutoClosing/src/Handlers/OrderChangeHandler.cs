@@ -474,7 +474,6 @@ namespace Plugin.AutoClosing.App.Handlers
             catch (Exception ex)
             {
                 PluginContext.Logger.Error(ex.Message, ex);
-                PluginContext.PluginConfig.ClosedTypes.ClosedType.UseOrderStatus();
             }
         }
 

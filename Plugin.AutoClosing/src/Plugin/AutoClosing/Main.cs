@@ -14,8 +14,6 @@ using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.UI;
 
-#pragma warning disable CS0169, CS0649
-
 namespace Plugin.AutoClosing
 {
     /// <summary>
